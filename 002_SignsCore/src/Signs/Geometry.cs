@@ -71,7 +71,7 @@ public sealed class Contour
         return pts;
     }
 
-    public (double minX, double minY, double maxX, double maxY) Bounds()
+    public (double MinX, double MinY, double MaxX, double MaxY) Bounds()
     {
         // Uses a finer 2° step because only sampled points count toward the extremes. An empty
         // contour makes Min throw.

@@ -69,7 +69,7 @@ namespace Signs.Core.Signs
         public List<SignText> Texts { get; internal set; } = new List<SignText>();
         public double RefW { get; internal set; }
         public double RefH { get; internal set; }
-        public List<(double x, double y)> TracedOutline { get; internal set; }
+        public List<(double X, double Y)> TracedOutline { get; internal set; }
 
         public override string ToString() => Number + " " + Name;
     }
@@ -79,7 +79,7 @@ namespace Signs.Core.Signs
         public Contour Outer;
         public double Width;
         public double Height;
-        public List<(SignColor Color, List<Contour> Loops)> Layers = new List<(SignColor, List<Contour>)>();
+        public List<(SignColor Color, List<Contour> Contours)> Layers = new List<(SignColor, List<Contour>)>();
         public List<SignText> Texts = new List<SignText>();
     }
 }
