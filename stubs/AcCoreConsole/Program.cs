@@ -20,7 +20,17 @@ if (ext != null)
     ((IExtensionApplication)Activator.CreateInstance(ext.Type)!).Initialize();
 }
 var commands = new Dictionary<string, MethodInfo>(StringComparer.OrdinalIgnoreCase);
-foreach (var m in plugin.GetTypes().SelectMany(t => t.GetMethods()))
+Type?[] types;
+try
+{
+    types = plugin.GetTypes();
+}
+catch (ReflectionTypeLoadException e)
+{
+    // The palette's WPF types cannot load here; the command classes still do.
+    types = e.Types;
+}
+foreach (var m in types.OfType<Type>().SelectMany(t => t.GetMethods()))
 {
     foreach (var c in m.GetCustomAttributes<CommandMethodAttribute>())
     {
@@ -37,10 +47,10 @@ while ((line = Host.Input.ReadLine()) != null)
     {
         continue;
     }
-    Console.WriteLine($"\nКоманда: {name}");
+    Console.Write($"\nКоманда: {name}");
     if (!commands.TryGetValue(name, out var method))
     {
-        Console.WriteLine($"Неизвестная команда \"{name.ToUpperInvariant()}\".");
+        Console.WriteLine($"\nНеизвестная команда \"{name.ToUpperInvariant()}\".");
         continue;
     }
     var target = method.IsStatic ? null : instances.TryGetValue(method.DeclaringType!, out var o) ? o

@@ -5,6 +5,7 @@ using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Runtime;
 using Signs.Acad.Services;
+using Exception = System.Exception;
 
 [assembly: ExtensionApplication(typeof(Signs.Acad.PluginApp))]
 
@@ -298,10 +299,10 @@ namespace Signs.Acad
                 }
 
                 // On Enter, StringResult matches neither keyword, so the status falls back to
-                // Designed.
+                // Project.
                 var status = kw.StringResult == "Временные" ? SignStatus.Temporary
                     : kw.StringResult == "Существующие" ? SignStatus.Existing
-                    : SignStatus.Designed;
+                    : SignStatus.Project;
                 var pr = ed.GetPoint("\nЛевый верхний угол таблиц: ");
                 if (pr.Status != PromptStatus.OK)
                 {

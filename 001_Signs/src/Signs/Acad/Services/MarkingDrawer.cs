@@ -293,8 +293,8 @@ internal static class MarkingDrawer
 
     private static Color AcadColor(MarkingColor c) => Color.FromColorIndex(ColorMethod.ByAci, c switch
     {
-        MarkingColor.Sidewalk => (short)5,   // синий
-        MarkingColor.Drive => (short)2,      // жёлтый
+        MarkingColor.Blue => (short)5,       // синий
+        MarkingColor.Yellow => (short)2,     // жёлтый
         _ => (short)7,                       // белый
     });
 

@@ -7,6 +7,7 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using Signs.Core.Markings;
 using Ex = Autodesk.AutoCAD.Runtime.Exception;
+using Application = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 
 namespace Signs.Acad.Services;
 

@@ -8,7 +8,6 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.Runtime;
 using Exception = Autodesk.AutoCAD.Runtime.Exception;
-using Signs.Core.Geometry;
 using Signs.Core.Reports;
 
 namespace Signs.Acad.Services;
@@ -107,11 +106,11 @@ internal static class ReportBuilder
                 // len 10, qty 2, area 8 gives 40. The qty > 0 check prevents division by zero.
                 if (unit == "м²") len = area; else if (unit == "п.м" && qty > 0) len *= area / qty;
                 data.Marks.Add(new MarkRecord
-                {Number = (string)x[1].Value, ColorGroup = ColorGroup((string)x[2].Value), Area = area, Unit = unit, Quantity = len, Characteristic = (string)x[10].Value, Group = MarkGroup.Plan});
+                {Number = (string)x[1].Value, ColorGroup = ColorGroup((string)x[2].Value), Area = area, Unit = unit, Quantity = len, Characteristic = (string)x[10].Value, Group = MarkGroup.Complex});
             }
             tr.Commit();
         }
-        // переходные участки
+        // линии: прерывистые и сплошные
         foreach (var g in groups.Values)
         {
             var lens = g.Select(x => (Convert.ToDouble(x.x[3].Value), Convert.ToDouble(x.x[4].Value), Convert.ToDouble(x.x[5].Value))).ToList();
@@ -123,7 +122,7 @@ internal static class ReportBuilder
             foreach (var (pl, x) in g)
                 data.Marks.Add(new MarkRecord
                 {Number = num, Characteristic = ch, Unit = "п.м", Quantity = total / g.Count, Area = MarkingSync.LinearMeasure(pl, x).Item2, ColorGroup = ColorGroup((string)x[2].Value),
-                 Group = Convert.ToDouble(x[4].Value) > 0 ? MarkGroup.Slope : MarkGroup.Transition});
+                 Group = Convert.ToDouble(x[4].Value) > 0 ? MarkGroup.Dashed : MarkGroup.Solid});
         }
         return data;
     }

@@ -823,7 +823,7 @@ namespace Signs.Acad.UI
             {
                 return _nl?.Marking.Mode switch
                 {
-                    PlaceMode.Point => "Укажите точку (начало символа) и направление движения.",
+                    PlaceMode.Symbol => "Укажите точку (начало символа) и направление движения.",
                     PlaceMode.Row => "Укажите две точки линии, вдоль которой наносится разметка.",
                     PlaceMode.Crossing => "Укажите две точки поперёк проезжей части — от края до края.",
                     PlaceMode.Contour => "Выберите замкнутую полилинию границы и укажите направление движения.",
@@ -879,7 +879,7 @@ namespace Signs.Acad.UI
                 NLPreview = MarkingPreview.BuildGeo(g, 150);
                 // Only point symbols have a fixed area. For other modes the sample area is just
                 // indicative.
-                NLSummary = o.Marking.Mode == PlaceMode.Point
+                NLSummary = o.Marking.Mode == PlaceMode.Symbol
                     ? $"Блок «{NonLinearDrawer.BlockName(o)}», площадь {g.Area.ToString("0.###", Ru)} м²"
                     : "Площадь считается по месту и записывается в данные штриховки (на образце — " + g.Area.ToString("0.##", Ru) + " м²)";
             }
@@ -945,10 +945,10 @@ namespace Signs.Acad.UI
                         continue;
                     }
                     var a = ed.GetPoint(new PromptPointOptions(
-                        "\nРазметка " + m.Number + ": " + (m.Mode == PlaceMode.Point ? "точка вставки" : "первая точка") + " (Enter — завершить): ") { AllowNone = true });
+                        "\nРазметка " + m.Number + ": " + (m.Mode == PlaceMode.Symbol ? "точка вставки" : "первая точка") + " (Enter — завершить): ") { AllowNone = true });
                     if (a.Status != PromptStatus.OK) break;
                     var pa = a.Value.TransformBy(ucs);
-                    if (m.Mode == PlaceMode.Point)
+                    if (m.Mode == PlaceMode.Symbol)
                     {
                         var dir = ed.GetAngle(new PromptAngleOptions("\nНаправление движения <90>: ")
                         { UseBasePoint = true, BasePoint = a.Value, AllowNone = true, DefaultValue = System.Math.PI / 2, UseDefaultValue = true });
