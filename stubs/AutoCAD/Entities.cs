@@ -130,6 +130,12 @@ public sealed class Polyline : Entity
 
     public Point2d GetPoint2dAt(int index) => _v[index].P;
 
+    public void SetPointAt(int index, Point2d point)
+    {
+        W();
+        _v[index] = _v[index] with { P = point };
+    }
+
     private int Segs => _v.Count < 2 ? 0 : Closed ? _v.Count : _v.Count - 1;
 
     private (Point2d A, Point2d B, double Bu) Seg(int i) => (_v[i].P, _v[(i + 1) % _v.Count].P, _v[i].B);

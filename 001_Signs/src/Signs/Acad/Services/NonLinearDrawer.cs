@@ -139,7 +139,7 @@ internal static class NonLinearDrawer
 					// justification change.
 					ar.AdjustAlignment(db);
 				}
-				else if (o.Marking.Number == "1.22" && !string.IsNullOrWhiteSpace(o.Text)) ar.TextString = o.Text;
+				else if (!values.ContainsKey(d.Tag) && o.Marking.Number == "1.22" && !string.IsNullOrWhiteSpace(o.Text)) ar.TextString = o.Text;
 				br.AttributeCollection.AppendAttribute(ar); tr.AddNewlyCreatedDBObject(ar, true);
 			}
 			tr.Commit();
