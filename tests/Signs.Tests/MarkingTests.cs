@@ -115,6 +115,10 @@ public class MarkingTests : AcadTest
         Near(0, 0.125, two[0].GetPointAtParameter(0));
         Assert.Equal(new[] { 19.75, 20.25 }, two.Select(p => Math.Round((double)X(p)[9], 9)));
         Assert.Equal(40 * 0.15, r.Area, 1e-9);
+
+        // the label stands as far from the picked line as Draw puts it from its centre line
+        MarkingDrawer.DrawAlong(Doc, O("1.3", 0.15), Add(0, 20, 10, 20));
+        Near(5, 20.6, All<DBText>(Doc).Last().AlignmentPoint);
     }
 
     [Fact]

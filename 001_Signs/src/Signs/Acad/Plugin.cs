@@ -440,10 +440,10 @@ namespace Signs.Acad
             bool light;
             try
             {
-                // COLORTHEME 0 is treated as light and any other value as dark. If the variable
+                // COLORTHEME 1 is light and 0 is dark. If the variable
                 // cannot be read, the theme falls back to light.
                 light = Convert.ToInt32(
-                    Autodesk.AutoCAD.ApplicationServices.Application.GetSystemVariable("COLORTHEME")) == 0;
+                    Autodesk.AutoCAD.ApplicationServices.Application.GetSystemVariable("COLORTHEME")) == 1;
             }
             catch (Exception)
             {

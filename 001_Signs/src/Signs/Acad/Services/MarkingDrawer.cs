@@ -222,10 +222,10 @@ internal static class MarkingDrawer
             double rangeMaxOff = lines.Max(l => Math.Abs(l.Offset) + l.Width / 2);
             double ang = Labels.Readable(Math.Atan2(tt.Y, tt.X));
             var perp = new Vector2d(-Math.Sin(ang), Math.Cos(ang));
-            var lp = new Point2d(pt.X, pt.Y) + perp * (rangeMaxOff + DrawSettings.LabelHeight * 0.4);
+            double nSign = perp.DotProduct(nr);
+            var lp = new Point2d(pt.X, pt.Y) + perp * (rangeMaxOff + DrawSettings.LabelHeight * 0.4 - nSign * lines[0].Offset);
             var lbl = Labels.Add(db, tr, btr, o.Marking.Number + " (" + rl.ToString("0.##", CultureInfo.GetCultureInfo("ru-RU")) + ")",
                 new Point3d(lp.X, lp.Y, pt.Z), ang, AttachmentPoint.BottomCenter, layer);
-            double nSign = perp.DotProduct(nr);
             lbl.XData = new ResultBuffer(
                 new TypedValue((int)DxfCode.ExtendedDataRegAppName, RegApp),
                 new TypedValue(1000, "LABEL"),
