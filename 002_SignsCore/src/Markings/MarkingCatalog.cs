@@ -207,7 +207,7 @@ public static class MarkingCatalog
                 return new List<MarkingLine>
                 {
                     new MarkingLine { Offset = width / 2, Width = width, Pattern = o.Pattern },
-                    new MarkingLine { Offset = -width / 2, Width = width, Pattern = o.Pattern, Shift = o.Pattern.Dash },
+                    new MarkingLine { Offset = -width / 2, Width = width, Pattern = o.Pattern, Shift = o.Pattern?.Dash ?? 0 },
                 };
 
             default:
