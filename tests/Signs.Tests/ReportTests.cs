@@ -72,6 +72,22 @@ public class ReportTests : AcadTest
     }
 
     [Fact]
+    public void CopiedLineAddsItsLengthAndParallelLinesCountOnce()
+    {
+        MarkingDrawer.Draw(Doc, O("1.1"), Point3d.Origin, new Point3d(10, 0, 0));
+        MarkingDrawer.Draw(Doc, O("1.3", 0.15), new Point3d(0, -5, 0), new Point3d(10, -5, 0));
+        // COPY keeps the copy's marking data
+        var line = new ObjectIdCollection([All<Polyline>(Doc)[0].ObjectId]);
+        Doc.Database.DeepCloneObjects(line, SymbolUtilityServices.GetBlockModelSpaceId(Doc.Database), new IdMapping(), false);
+        Assert.Equal(1, ReportBuilder.Build(Doc, SignStatus.Project, At));
+        Assert.Equal(new[]
+        {
+            R("1.1", "Сплошная линия шириной 10 см", "п.м", "20,0", "2,000"),
+            R("1.3", "Двойная сплошная линия шириной 15 см", "п.м", "10,0", "3,000"),
+        }, Cells(Assert.Single(All<Table>(Doc)))[3..5]);
+    }
+
+    [Fact]
     public void TemporaryTablesCountTheBusiestStage()
     {
         Post(0, SignStatus.Temporary, 1, "1.16");

@@ -146,6 +146,7 @@ internal static class MarkingDrawer
 
             bool reuseSource = false;   // осевая линия без сдвига — сама исходная полилиния
             Polyline? repr = null;
+            double reprOffset = 0;
             foreach (var line in lines)
             {
                 Polyline pl;
@@ -169,6 +170,8 @@ internal static class MarkingDrawer
                         double at = off.GetParameterAtDistance(line.Shift);
                         var ss = keep.GetSplitCurves(new DoubleCollection { at });
                         if (ss.Count == 2 && ss[1] is Polyline q) { keep.Dispose(); off = q; }
+                        // The pieces not kept never enter the database.
+                        foreach (DBObject piece in ss) if (piece != off) piece.Dispose();
                     }
                     pl = off;
                     // Properties are copied from the source first, and the settings below then
@@ -200,7 +203,7 @@ internal static class MarkingDrawer
                     new TypedValue((int)DxfCode.ExtendedDataInteger16, (short)lines.Count),
                     new TypedValue((int)DxfCode.ExtendedDataReal, realLen),
                     new TypedValue(1000, gid));
-                repr ??= pl;
+                if (repr is null) (repr, reprOffset) = (pl, line.Offset);
                 result.Count++;
                 result.Area += area;
             }
@@ -223,7 +226,7 @@ internal static class MarkingDrawer
             double ang = Labels.Readable(Math.Atan2(tt.Y, tt.X));
             var perp = new Vector2d(-Math.Sin(ang), Math.Cos(ang));
             double nSign = perp.DotProduct(nr);
-            var lp = new Point2d(pt.X, pt.Y) + perp * (rangeMaxOff + DrawSettings.LabelHeight * 0.4 - nSign * lines[0].Offset);
+            var lp = new Point2d(pt.X, pt.Y) + perp * (rangeMaxOff + DrawSettings.LabelHeight * 0.4 - nSign * reprOffset);
             var lbl = Labels.Add(db, tr, btr, o.Marking.Number + " (" + rl.ToString("0.##", CultureInfo.GetCultureInfo("ru-RU")) + ")",
                 new Point3d(lp.X, lp.Y, pt.Z), ang, AttachmentPoint.BottomCenter, layer);
             lbl.XData = new ResultBuffer(
@@ -231,7 +234,7 @@ internal static class MarkingDrawer
                 new TypedValue(1000, "LABEL"),
                 new TypedValue(1000, gid),
                 new TypedValue(1000, repr.Handle.ToString()),
-                new TypedValue((int)DxfCode.ExtendedDataReal, rangeMaxOff + DrawSettings.LabelHeight * 0.4 - nSign * lines[0].Offset));
+                new TypedValue((int)DxfCode.ExtendedDataReal, rangeMaxOff + DrawSettings.LabelHeight * 0.4 - nSign * reprOffset));
             tr.Commit();
         }
         return result;

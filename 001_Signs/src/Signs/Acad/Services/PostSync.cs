@@ -68,7 +68,8 @@ internal static class PostSync
         States[doc] = st;
         Database db = doc.Database;
         // A failed migration still leaves the document attached.
-        try { Migrate(db); } catch { }
+        // Migrate writes, so the document is locked for it.
+        try { using (doc.LockDocument()) Migrate(db); } catch { }
         db.ObjectOpenedForModify += (s, e) => OnOpenedForModify(doc, st, e.DBObject);
         db.ObjectModified += (s, e) => OnModified(doc, st, e.DBObject);
         db.BeginDeepCloneTranslation += (s, e) => OnCloneTranslation(st, e.IdMapping);
