@@ -31,7 +31,7 @@ public sealed class Contour
     public Contour(IEnumerable<Vertex> v) { V = v.ToList(); }
 
     /// Flatten bulges into polyline points (maxAngle in radians per chord)
-    public List<(double x, double y)> Flatten(double maxAngle = 3.141592653589793 / 180.0 * 10)
+    public List<(double x, double y)> Flatten(double maxAngle = Math.PI / 180.0 * 10)
     {
         var pts = new List<(double x, double y)>();
         for (var i = 0; i < V.Count; i++)

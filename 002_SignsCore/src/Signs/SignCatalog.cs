@@ -500,7 +500,7 @@ namespace Signs.Core.Signs
                     // The radius is 1 mm larger than the inner edge of the red ring that Picture
                     // draws for CircleRing (r - 10 - W/12), so the yellow overlaps that edge. For
                     // W = 700 this gives 350 - 10 - 58.33 + 1 = 282.67 mm.
-                    return SignGeometry.Circle(0, r, r - 10 - s.W * CircleBand + 1);
+                    return SignGeometry.Circle(0, r, r - EdgeNarrow - s.W * CircleBand + 1);
                 }
                 case SignShape.Square:
                 case SignShape.RectV:
@@ -572,8 +572,8 @@ namespace Signs.Core.Signs
                     double rmm = s.W / 2;
                     p.Layers.Add((SignColor.Red, new List<Contour>
                     {
-                        SignGeometry.Circle(0, rmm, rmm - 10),
-                        SignGeometry.Circle(0, rmm, rmm - 10 - s.W * CircleBand)
+                        SignGeometry.Circle(0, rmm, rmm - EdgeNarrow),
+                        SignGeometry.Circle(0, rmm, rmm - EdgeNarrow - s.W * CircleBand)
                     }));
                 }
             }

@@ -99,7 +99,7 @@ internal static class MarkingDrawer
             double nSign = perp.DotProduct(nr);
             lbl.XData = new ResultBuffer(
                 new TypedValue((int)DxfCode.ExtendedDataRegAppName, RegApp),
-                new TypedValue(1000, "LABEL"),
+                new TypedValue(1000, MarkingSync.LabelTag),
                 new TypedValue(1000, gid),
                 new TypedValue(1000, repr!.Handle.ToString()),
                 new TypedValue((int)DxfCode.ExtendedDataReal, rangeMaxOff + DrawSettings.LabelHeight * 0.4 - nSign * lines[0].Offset));
@@ -231,7 +231,7 @@ internal static class MarkingDrawer
                 new Point3d(lp.X, lp.Y, pt.Z), ang, AttachmentPoint.BottomCenter, layer);
             lbl.XData = new ResultBuffer(
                 new TypedValue((int)DxfCode.ExtendedDataRegAppName, RegApp),
-                new TypedValue(1000, "LABEL"),
+                new TypedValue(1000, MarkingSync.LabelTag),
                 new TypedValue(1000, gid),
                 new TypedValue(1000, repr.Handle.ToString()),
                 new TypedValue((int)DxfCode.ExtendedDataReal, rangeMaxOff + DrawSettings.LabelHeight * 0.4 - nSign * reprOffset));
@@ -315,7 +315,7 @@ internal static class MarkingDrawer
     public static string LayerName(string number, MarkStatus status = default)
         => Prefix(status) + "Разметка_" + number;
 
-    public static string Prefix(MarkStatus s) => s switch { MarkStatus.Existing => "Сущ_", MarkStatus.Temporary => "Времен_", _ => "" };
+    public static string Prefix(MarkStatus s) => s switch { MarkStatus.Existing => SignDrawer.ExistPrefix, MarkStatus.Temporary => SignDrawer.TempPrefix, _ => "" };
     /// <summary>
     /// Temporary markings with these numbers keep their normal colour. Every other number turns
     /// orange.

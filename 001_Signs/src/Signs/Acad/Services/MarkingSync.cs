@@ -38,7 +38,7 @@ internal static class MarkingSync
             if (_busy)
                 return;
             if (e.DBObject is (Polyline or Hatch)
-                && e.DBObject.GetXDataForApplication("PRILAREL_MARKING") != null)
+                && e.DBObject.GetXDataForApplication(MarkingDrawer.RegApp) != null)
                 touched.Add(e.DBObject.ObjectId);
         };
         doc.CommandEnded += (_, e) => Flush(doc, touched);
@@ -129,7 +129,7 @@ internal static class MarkingSync
         {
             if (id.ObjectClass.DxfName != "TEXT")
                 continue;
-            var xd = tr.GetObject(id, OpenMode.ForRead).GetXDataForApplication("PRILAREL_MARKING");
+            var xd = tr.GetObject(id, OpenMode.ForRead).GetXDataForApplication(MarkingDrawer.RegApp);
             if (xd == null)
                 continue;
             var v = xd.AsArray();
@@ -144,7 +144,7 @@ internal static class MarkingSync
     private static void Recalc(Transaction tr, ObjectId id, Dictionary<string, ObjectId> labels)
     {
         var obj = tr.GetObject(id, OpenMode.ForRead);
-        var xd = obj.GetXDataForApplication("PRILAREL_MARKING");
+        var xd = obj.GetXDataForApplication(MarkingDrawer.RegApp);
         if (xd == null)
             return;
         var v = xd.AsArray();
@@ -214,7 +214,7 @@ internal static class MarkingSync
     private static void UpdateLabel(Transaction tr, ObjectId lid, Polyline pl, string number, double len)
     {
         var t = (DBText)tr.GetObject(lid, OpenMode.ForRead);
-        double off = Convert.ToDouble(t.GetXDataForApplication("PRILAREL_MARKING").AsArray()[4].Value);
+        double off = Convert.ToDouble(t.GetXDataForApplication(MarkingDrawer.RegApp).AsArray()[4].Value);
 
         Point3d anchor = pl.GetPointAtDist(len / 2);
         var d = pl.GetFirstDerivative(pl.GetParameterAtDistance(len / 2));

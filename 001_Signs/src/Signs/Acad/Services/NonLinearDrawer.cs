@@ -165,14 +165,13 @@ internal static class NonLinearDrawer
 	public static string Characteristic(NonLinearOptions o)
 	{
 		var m = o.Marking;
-		var ru = CultureInfo.GetCultureInfo("ru-RU");
 		if (m.Number == "1.14.1")
-			return "Обозначение места пешеходного перехода шириной " + o.P.ToString("0.##", ru)
+			return "Обозначение места пешеходного перехода шириной " + o.P.ToString("0.##", Ru)
 				+ " м, ширина полосы - 0,4 м, расстояние между полосами - 0,6 м"
 				+ (o.Variant == 1 ? ", с заполнением желтого цвета" : "");
 		if (m.Number == "1.14.2")
 			return "Обозначение места пешеходного перехода с разделением потоков шириной "
-				+ o.P.ToString("0.##", ru) + " м, ширина полосы - 0,4 м, расстояние между полосами - 0,6 м";
+				+ o.P.ToString("0.##", Ru) + " м, ширина полосы - 0,4 м, расстояние между полосами - 0,6 м";
 		if (m.Number == "1.26")
 			return m.Name + " (" + m.Variants[o.Variant] + ")";
 		string d = m.Name;
@@ -189,7 +188,7 @@ internal static class NonLinearDrawer
 		// Keep the order and count of these fields. The area, unit, quantity, description and
 		// instance id sit at fixed positions after three zero reals and a zero short.
 		return new ResultBuffer(
-			new TypedValue(1001, "PRILAREL_MARKING"), new TypedValue(1000, o.Marking.Number),
+			new TypedValue(1001, MarkingDrawer.RegApp), new TypedValue(1000, o.Marking.Number),
 			new TypedValue(1000, MarkingDrawer.ColorText(color, o.Status, o.Marking.Number)),
 			new TypedValue(1040, 0.0), new TypedValue(1040, 0.0), new TypedValue(1040, 0.0),
 			new TypedValue(1070, (short)0), new TypedValue(1040, area), new TypedValue(1000, unit),

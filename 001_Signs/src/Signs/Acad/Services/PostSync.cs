@@ -92,7 +92,7 @@ internal static class PostSync
             {
                 if (id.ObjectClass.DxfName != "INSERT") continue;
                 DBObject o = tx.GetObject(id, OpenMode.ForRead);
-                ResultBuffer xd = o.GetXDataForApplication("PRILAREL_SIGN");
+                ResultBuffer xd = o.GetXDataForApplication(PostDrawer.App);
                 if (xd is null) continue;
                 TypedValue[] values = xd.AsArray();
                 // Only the old layout, with the post as a string in the second value, is
@@ -103,7 +103,7 @@ internal static class PostSync
                 // A sign whose post cannot be resolved keeps only the application name and loses
                 // its link values.
                 o.XData = from.IsNull
-                    ? new ResultBuffer(new TypedValue(1001, "PRILAREL_SIGN"))
+                    ? new ResultBuffer(new TypedValue(1001, PostDrawer.App))
                     : PostDrawer.LinkData(from);
                 n++;
             }
@@ -159,7 +159,7 @@ internal static class PostSync
         using (var tx = db.TransactionManager.StartOpenCloseTransaction())
         {
             var bt = (BlockTable) tx.GetObject(db.BlockTableId, OpenMode.ForRead);
-            foreach (string name in new[] { "Стойка", "Опора" })
+            foreach (string name in new[] { PostDrawer.PostName, PostDrawer.SupportName })
                 if (bt.Has(name))
                     found.Add(bt[name]);
             tx.Commit();
@@ -197,7 +197,7 @@ internal static class PostSync
         if (_busy || o is not BlockReference br) return;
         if (st.Before.ContainsKey(br.ObjectId))
             st.ModifiedPosts.Add(br.ObjectId);
-        else if (br.XData is not null && br.GetXDataForApplication("PRILAREL_SIGN") != null)
+        else if (br.XData is not null && br.GetXDataForApplication(PostDrawer.App) != null)
             st.ModifiedSigns.Add(br.ObjectId);
     }
 
@@ -235,7 +235,7 @@ internal static class PostSync
                     foreach (ObjectId id in cloneUnlinks)
                     {
                         if (id.IsErased || !id.IsValid) continue;
-                        tx.GetObject(id, OpenMode.ForWrite).XData = new ResultBuffer(new TypedValue(1001, "PRILAREL_SIGN"));
+                        tx.GetObject(id, OpenMode.ForWrite).XData = new ResultBuffer(new TypedValue(1001, PostDrawer.App));
                         unlinked++;
                     }
                     foreach (var (clone, owner) in cloneRelinks)

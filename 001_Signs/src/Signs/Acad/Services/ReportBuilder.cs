@@ -39,7 +39,7 @@ internal static class ReportBuilder
             // With a specific status, only names carrying that status prefix count; the default
             // status takes everything except existing ("Сущ_") and temporary ("Времен_") objects.
             if (status != default) return name.StartsWith(pre);
-            return !name.StartsWith("Сущ_") && !name.StartsWith("Времен_");
+            return !name.StartsWith(SignDrawer.ExistPrefix) && !name.StartsWith(SignDrawer.TempPrefix);
         }
 
         using (var tr = db.TransactionManager.StartTransaction())
@@ -54,7 +54,7 @@ internal static class ReportBuilder
                 if (ent is BlockReference br)
                 {
                     string name = PostDrawer.EffectiveName(tr, br);
-                    if (name == "Стойка")
+                    if (name == PostDrawer.PostName)
                     {
                         if (!Included(layer)) continue;
                         data.Posts.Add(new PostRecord { Handle = br.Handle.ToString(), Stage = StageOf(ent.Layer) });
@@ -67,12 +67,12 @@ internal static class ReportBuilder
                         var attrs = br.AttributeCollection.Cast<ObjectId>()
                             .Select(x => (AttributeReference)tr.GetObject(x, OpenMode.ForRead))
                             .ToDictionary(x => x.Tag, x => x.TextString);
-                        if (!attrs.TryGetValue("НОМЕР", out string? num)) continue;
+                        if (!attrs.TryGetValue(SignDrawer.TagNumber, out string? num)) continue;
                         data.Signs.Add(new SignRecord
                         {
                             Number = num,
-                            Size = attrs.TryGetValue("ТИПОРАЗМЕР", out string? sz) ? sz : "",
-                            Mount = attrs.TryGetValue("КРЕПЛЕНИЕ", out string? mt) ? mt : "",
+                            Size = attrs.TryGetValue(SignDrawer.TagSize, out string? sz) ? sz : "",
+                            Mount = attrs.TryGetValue(SignDrawer.TagMount, out string? mt) ? mt : "",
                             Stage = StageOf(ent.Layer),
                             Post = PostDrawer.PostOf(tr, id),
                             Temporary = status == SignStatus.Temporary,
@@ -80,7 +80,7 @@ internal static class ReportBuilder
                         continue;
                     }
                 }
-                var xd = ent.GetXDataForApplication("PRILAREL_MARKING");
+                var xd = ent.GetXDataForApplication(MarkingDrawer.RegApp);
                 if (xd is null || !Included(layer)) continue;
                 var x = xd.AsArray();
                 if (ent is DBText) continue;

@@ -297,7 +297,7 @@ namespace Signs.Acad.UI
             get => F(DrawSettings.SignScale);
             set { if (double.TryParse((value ?? "").Replace('.', ','), NumberStyles.Float, Ru, out var d) && d > 0) { DrawSettings.SignScale = d; OnPropertyChanged(nameof(SignInfo)); } }
         }
-        public string LabelInfo => $"Подписи номеров — {F(DrawSettings.LabelHeight)} м ({F(2)} мм на листе)";
+        public string LabelInfo => $"Подписи номеров — {F(DrawSettings.LabelHeight)} м ({F(DrawSettings.PaperTextHeight)} мм на листе)";
 
         public string SignInfo
         {
@@ -341,7 +341,7 @@ namespace Signs.Acad.UI
                 bool onPost = mount == SignMount.Post || mount == SignMount.Support;
                 bool onSupport = mount == SignMount.Support;
                 string supWord = onSupport ? "опору" : "стойку";
-                string expected = onSupport ? "Опора" : "Стойка";
+                string expected = onSupport ? PostDrawer.SupportName : PostDrawer.PostName;
                 while (true)
                 {
                     // Read on every pass because the user may change the UCS between insertions.
