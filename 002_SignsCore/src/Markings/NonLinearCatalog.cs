@@ -50,54 +50,54 @@ namespace Signs.Core.Markings
             var l = new List<NonLinearMarking>();
             // The optional callback fills extra fields before the marking is added, so the list
             // order is the order of the calls below.
-            void ci(string n, string name, string desc, PlaceMode mode, Action<NonLinearMarking> f = null)
+            void Add(string n, string name, string desc, PlaceMode mode, Action<NonLinearMarking> f = null)
             {
                 var m = new NonLinearMarking { Number = n, Name = name, Description = desc, Mode = mode };
                 f?.Invoke(m);
                 l.Add(m);
             }
-            ci("1.13", "Место остановки перед пересекаемой проезжей частью",
+            Add("1.13", "Место остановки перед пересекаемой проезжей частью",
                 "Полоса из треугольников 0,50 × 0,60 через 0,50 м, вершины к водителю", PlaceMode.Row);
-            ci("1.14.1", "Пешеходный переход", "Полосы 0,40 через 0,60 м вдоль оси проезжей части, длина P = 4–6 м",
+            Add("1.14.1", "Пешеходный переход", "Полосы 0,40 через 0,60 м вдоль оси проезжей части, длина P = 4–6 м",
                 PlaceMode.Crossing, m => { m.PDefault = 4; m.PMin = 4; m.PMax = 6; m.Variants = ["белая", "белая с жёлтым заполнением"]; });
-            ci("1.14.2", "Пешеходный переход с разделением потоков",
+            Add("1.14.2", "Пешеходный переход с разделением потоков",
                 "Две группы полос с разрывом 0,20 м и стрелами 0,60 × 1,20, P > 6 м", PlaceMode.Crossing, m => { m.PDefault = 8; m.PMin = 6; m.PMax = 12; });
-            ci("1.16.1", "Островок, разделяющий потоки одного направления",
+            Add("1.16.1", "Островок, разделяющий потоки одного направления",
                 "Наклонные полосы 0,40 через 1,20 м под 45° к направлению", PlaceMode.Contour);
-            ci("1.16.2", "Островок в месте разделения потоков",
+            Add("1.16.2", "Островок в месте разделения потоков",
                 "Ломаные полосы 0,40 через 1,20 м, вершина к месту сближения", PlaceMode.Contour);
-            ci("1.16.3", "Островок в месте слияния потоков",
+            Add("1.16.3", "Островок в месте слияния потоков",
                 "Ломаные полосы 0,40 через 1,20 м, вершина от места сближения", PlaceMode.Contour);
-            ci("1.17.1", "Место остановки маршрутных транспортных средств",
+            Add("1.17.1", "Место остановки маршрутных транспортных средств",
                 "Жёлтый зигзаг 0,10 м: шаг 2 × 2,00, высота 2,00", PlaceMode.Row, m => m.Color = MarkingColor.Yellow);
-            ci("1.17.2", "Границы зоны остановочного пункта",
+            Add("1.17.2", "Границы зоны остановочного пункта",
                 "Жёлтый зигзаг 0,10 м: шаг 2 × 1,00, высота 1,00", PlaceMode.Row, m => m.Color = MarkingColor.Yellow);
-            ci("1.18", "Направления движения по полосам",
+            Add("1.18", "Направления движения по полосам",
                 "Стрелы по рисунку Б.5 и таблице Б.1", PlaceMode.Symbol, m => { m.Variants = ArrowVariants; m.BySpeed = true; });
-            ci("1.19", "Приближение к сужению проезжей части",
+            Add("1.19", "Приближение к сужению проезжей части",
                 "Изогнутая стрела длиной 5,00 / 7,50 м", PlaceMode.Symbol, m => { m.Variants = ["вправо", "влево"]; m.BySpeed = true; });
-            ci("1.20", "Приближение к разметке 1.13",
+            Add("1.20", "Приближение к разметке 1.13",
                 "Треугольник 1,00 × 3,00 / 2,00 × 6,00, не окрашенный внутри", PlaceMode.Symbol, m => m.BySpeed = true);
-            ci("1.21", "Надпись «СТОП»", "Буквы высотой 1,60 м", PlaceMode.Symbol);
-            ci("1.22", "Номер дороги", "Буквы и цифры высотой 1,60 / 4,00 м",
+            Add("1.21", "Надпись «СТОП»", "Буквы высотой 1,60 м", PlaceMode.Symbol);
+            Add("1.22", "Номер дороги", "Буквы и цифры высотой 1,60 / 4,00 м",
                 PlaceMode.Symbol, m => { m.BySpeed = true; m.Text = "М-27"; });
-            ci("1.23.1", "Полоса для маршрутных транспортных средств",
+            Add("1.23.1", "Полоса для маршрутных транспортных средств",
                 "Буква «А» 1,40 × 3,00 м", PlaceMode.Symbol);
-            ci("1.23.2", "Пешеходная дорожка",
+            Add("1.23.2", "Пешеходная дорожка",
                 "Символ пешехода высотой 1,20 м", PlaceMode.Symbol);
-            ci("1.23.3", "Велосипедная дорожка",
+            Add("1.23.3", "Велосипедная дорожка",
                 "Символ велосипеда 1,00 × 0,60 м", PlaceMode.Symbol);
-            ci("1.24.1", "Дублирование предупреждающего знака",
+            Add("1.24.1", "Дублирование предупреждающего знака",
                 "Треугольник 1,60 × 3,20, кайма 0,15, изображение знака в отношении 1 : 2",
                 PlaceMode.Symbol, m => m.Signs = SignCatalog.All.Where(s => s.Shape == SignShape.TriangleUp).Select(s => s.Number).ToArray());
-            ci("1.24.2", "Дублирование запрещающего знака",
+            Add("1.24.2", "Дублирование запрещающего знака",
                 "Эллипс 1,80 × 3,60, кайма 0,15, изображение знака в отношении 1 : 2",
                 PlaceMode.Symbol, m => m.Signs = SignCatalog.All.Where(s => s.Group == 3
                     && (s.Shape == SignShape.CircleRing || s.Shape == SignShape.Circle)).Select(s => s.Number).ToArray());
-            ci("1.24.3", "Дублирование знака «Инвалиды»", "Рамка 1,60 × 0,80, линия 0,10", PlaceMode.Symbol);
-            ci("1.24.4", "Дублирование знака «Фотовидеофиксация»", "Рамка 1,60 × 3,20, линия 0,10", PlaceMode.Symbol);
-            ci("1.24.5", "Дублирование знака «Зарядка электромобилей»", "Рамка 1,60 × 0,80, линия 0,10", PlaceMode.Symbol);
-            ci("1.26", "Участок перекрёстка (вафельная разметка)",
+            Add("1.24.3", "Дублирование знака «Инвалиды»", "Рамка 1,60 × 0,80, линия 0,10", PlaceMode.Symbol);
+            Add("1.24.4", "Дублирование знака «Фотовидеофиксация»", "Рамка 1,60 × 3,20, линия 0,10", PlaceMode.Symbol);
+            Add("1.24.5", "Дублирование знака «Зарядка электромобилей»", "Рамка 1,60 × 0,80, линия 0,10", PlaceMode.Symbol);
+            Add("1.26", "Участок перекрёстка (вафельная разметка)",
                 "Жёлтые линии под 45° и по границе участка", PlaceMode.Contour,
                 m => { m.Color = MarkingColor.Yellow; m.Variants = ["линии 0,10 через 1,00", "линии 0,15 через 1,50", "линии 0,20 через 2,00"]; });
             return l;
@@ -188,12 +188,12 @@ namespace Signs.Core.Markings
         {
             // The triangle has its apex at the origin and its base at y = H. For example, when
             // slow, W = 1, H = 3, and the band from 2,5 to 3 stays solid.
-            double W = fast ? 2.0 : 1.0, H = fast ? 6.0 : 3.0, line = fast ? 1.0 : 0.5, half = 0.2;
+            double W = fast ? 2.0 : 1.0, H = fast ? 6.0 : 3.0, line = fast ? 1.0 : 0.5, border = 0.2;
             // The 0,20 m border is produced by shrinking the outline. A miter limit of 50 keeps
             // the narrow apex pointed instead of squared off.
             var inner = Clipper2Lib.Clipper.InflatePaths(new Clipper2Lib.PathsD
                 { Clipper2Lib.Clipper.MakePath(new[] { -W / 2, H, W / 2, H, 0.0, 0.0 }) },
-                -half, Clipper2Lib.JoinType.Miter, Clipper2Lib.EndType.Polygon, 50, Prec);
+                -border, Clipper2Lib.JoinType.Miter, Clipper2Lib.EndType.Polygon, 50, Prec);
             // Only the part of the inner area below H − line is cut away, so the band at the base
             // stays painted.
             var strip = Clipper2Lib.Clipper.Intersect(inner, new Clipper2Lib.PathsD { Rect(-W, -1, W, H - line) }, Clipper2Lib.FillRule.NonZero, Prec);
@@ -410,7 +410,7 @@ namespace Signs.Core.Markings
             int n = (int)Math.Floor((width + 0.6) / 1.0);
             double offset = (width - (n * 0.4 + (n - 1) * 0.6)) / 2;
             var bars = new Clipper2Lib.PathsD();
-            var arrows = new Clipper2Lib.PathsD();
+            var yellowFill = new Clipper2Lib.PathsD();
             for (int i = 0; i < n; i++)
             {
                 double x0 = offset + i * 1.0;
@@ -425,7 +425,7 @@ namespace Signs.Core.Markings
                     bars.Add(Rect(x0, -P / 2, x0 + 0.40, P / 2));
                     // The yellow fill is 0,40 m, centred in each 0,60 m gap with 0,10 m left on
                     // both sides. There is none after the last bar.
-                    if (o.Variant == 1 && i < n - 1) arrows.Add(Rect(x0 + 0.50, -P / 2, x0 + 0.90, P / 2));
+                    if (o.Variant == 1 && i < n - 1) yellowFill.Add(Rect(x0 + 0.50, -P / 2, x0 + 0.90, P / 2));
                 }
             }
             if (m.Number == "1.14.2")
@@ -452,7 +452,7 @@ namespace Signs.Core.Markings
             }
             var g = new MarkGeometry();
             g.Regions.Add(new MarkRegion { Color = MarkingColor.White, Paths = Clipper2Lib.Clipper.Union(bars, new Clipper2Lib.PathsD(), Clipper2Lib.FillRule.NonZero, Prec) });
-            if (arrows.Count > 0) g.Regions.Add(new MarkRegion { Color = MarkingColor.Yellow, Paths = arrows });
+            if (yellowFill.Count > 0) g.Regions.Add(new MarkRegion { Color = MarkingColor.Yellow, Paths = yellowFill });
             return g;
         }
 

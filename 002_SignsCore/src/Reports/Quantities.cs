@@ -84,7 +84,7 @@ namespace Signs.Core.Reports
         {
             // Only signs on a post or a support get clamps. The count uses the busiest stage, not
             // the sum of all stages.
-            return Count(signs.Where(s => s.Mount == "на стойке" || s.Mount == "на опоре"), x => x.Stage) * ClampsPerSign;
+            return BusiestStageCount(signs.Where(s => s.Mount == "на стойке" || s.Mount == "на опоре"), x => x.Stage) * ClampsPerSign;
         }
 
         /// <summary>Спецификация технических средств организации дорожного движения.</summary>
@@ -112,7 +112,7 @@ namespace Signs.Core.Reports
                 // An unknown size name falls back to the first catalog size. An unknown number
                 // leaves the shape cell empty.
                 var size = sign?.Sizes.FirstOrDefault(z => z.Name == g.Key.Size) ?? sign?.Sizes.FirstOrDefault();
-                int n = Count(g, x => x.Stage);
+                int n = BusiestStageCount(g, x => x.Stage);
                 string name = sign?.Name ?? "";
                 // The yellow-background note is added only to temporary signs the catalog allows
                 // on yellow.
@@ -159,7 +159,7 @@ namespace Signs.Core.Reports
         /// Groups items by stage and returns the largest group size, not the sum. Stage 1 with 3
         /// items and stage 2 with 5 gives 5. An empty input gives 0.
         /// </summary>
-        static int Count<T>(IEnumerable<T> items, Func<T, int> stage)
+        static int BusiestStageCount<T>(IEnumerable<T> items, Func<T, int> stage)
         {
             return items.GroupBy(stage).Select(g => g.Count()).DefaultIfEmpty(0).Max();
         }
@@ -187,7 +187,7 @@ namespace Signs.Core.Reports
                                             Signs: signs.Count(s => s.Post == p.Handle))).ToList();
             if (placed.Count > 0)
             {
-                int total = Count(placed, x => x.Stage);
+                int total = BusiestStageCount(placed, x => x.Stage);
                 t.Rows.Add(new TableData.Row
                 {
                     Cells = new[] { $"{i++}.", "Стойки для крепления дорожных знаков" + tail + ", в том числе:", "шт.", total.ToString(Ru) },
@@ -196,11 +196,11 @@ namespace Signs.Core.Reports
                 foreach (var g in placed.GroupBy(p => p.Signs).OrderBy(g => g.Key))
                     t.Rows.Add(new TableData.Row
                     {
-                        Cells = new[] { "", g.Key == 0 ? "- стойка без знаков" : $"- стойка для {g.Key} {Plural(g.Key)}", "шт.", Count(g, x => x.Stage).ToString(Ru) },
+                        Cells = new[] { "", g.Key == 0 ? "- стойка без знаков" : $"- стойка для {g.Key} {Plural(g.Key)}", "шт.", BusiestStageCount(g, x => x.Stage).ToString(Ru) },
                         Italic = true,
                     });
             }
-            int signTotal = Count(signs, s => s.Stage);
+            int signTotal = BusiestStageCount(signs, s => s.Stage);
             t.Rows.Add(new TableData.Row
             {
                 Cells = new[] { $"{i++}.", "Дорожные знаки" + tail + ", в том числе:", "шт.", signTotal.ToString(Ru) },
@@ -209,7 +209,7 @@ namespace Signs.Core.Reports
             foreach (var g in signs.GroupBy(s => ShapeGroup(SignCatalog.Find(s.Number)?.Shape ?? SignShape.RectH)).OrderBy(g => g.Key))
                 t.Rows.Add(new TableData.Row
                 {
-                    Cells = new[] { "", "-" + g.Key, "шт.", Count(g, x => x.Stage).ToString(Ru) },
+                    Cells = new[] { "", "-" + g.Key, "шт.", BusiestStageCount(g, x => x.Stage).ToString(Ru) },
                     Italic = true,
                 });
             t.Rows.Add(new TableData.Row { Cells = new[] { "", "по способу крепления:", "", "" } });
@@ -217,7 +217,7 @@ namespace Signs.Core.Reports
             foreach (var g in signs.GroupBy(s => s.Mount ?? "").OrderBy(g => g.Key))
                 t.Rows.Add(new TableData.Row
                 {
-                    Cells = new[] { "", "- " + g.Key, "шт.", Count(g, x => x.Stage).ToString(Ru) },
+                    Cells = new[] { "", "- " + g.Key, "шт.", BusiestStageCount(g, x => x.Stage).ToString(Ru) },
                     Italic = true,
                 });
 
@@ -231,7 +231,7 @@ namespace Signs.Core.Reports
             // busiest stage give 10 × 0.063 = 0.630 m³.
             if (temporary && placed.Count > 0)
             {
-                double n = Count(placed, x => x.Stage) * FoundationVolume;
+                double n = BusiestStageCount(placed, x => x.Stage) * FoundationVolume;
                 t.Rows.Add(new TableData.Row
                 {
                     Cells = new[] { $"{i++}.", "Передвижной фундамент стойки дорожного знака (0,3х0,3х0,7), бетон B15", "м³", n.ToString("0.000", Ru) },

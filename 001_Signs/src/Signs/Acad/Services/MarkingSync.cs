@@ -200,15 +200,15 @@ internal static class MarkingSync
     public static (double Length, double Measured) LinearMeasure(Polyline pl, TypedValue[] v)
     {
         double len = pl.Length;
-        double scale = Convert.ToDouble(v[3].Value);
+        double width = Convert.ToDouble(v[3].Value);
         double dash = Convert.ToDouble(v[4].Value);
         double gap = Convert.ToDouble(v[5].Value);
-        bool subPaths = v.Length > 6 && Convert.ToInt32(v[6].Value) != 0;
+        bool startWithGap = v.Length > 6 && Convert.ToInt32(v[6].Value) != 0;
 
         // A dash of zero or less means a solid line.
         var pattern = dash > 0 ? new DashPattern { Dash = dash, Gap = gap } : DashPattern.SolidLine;
-        // Only the painted length is scaled; the full length is returned in drawing units.
-        return (len, MarkingCatalog.PaintedLength(len, pattern, subPaths) * scale);
+        // Only the painted length is multiplied by the width; the full length is returned in drawing units.
+        return (len, MarkingCatalog.PaintedLength(len, pattern, startWithGap) * width);
     }
 
     private static void UpdateLabel(Transaction tr, ObjectId lid, Polyline pl, string number, double len)

@@ -116,9 +116,9 @@ internal static class ReportBuilder
             // The marking's parallel lines (x[8] of them) count once, and the pieces its lines
             // were copied or broken into add up.
             int n = Math.Min(g.Count, g[0].x.Length > 10 ? Convert.ToInt32(g[0].x[8].Value) : 1);
-            var lens = g.Take(n).Select(x => (Convert.ToDouble(x.x[3].Value), Convert.ToDouble(x.x[4].Value), Convert.ToDouble(x.x[5].Value))).ToList();
+            var lines = g.Take(n).Select(x => (Convert.ToDouble(x.x[3].Value), Convert.ToDouble(x.x[4].Value), Convert.ToDouble(x.x[5].Value))).ToList();
             string num = (string)g[0].x[1].Value;
-            string ch = Quantities.LinearCharacteristic(num, lens);
+            string ch = Quantities.LinearCharacteristic(num, lines);
             // Each polyline gets an equal share of the group's length, so the group sums to it.
             // For example, the two lines of a double line, 10 and 12 long, give 5.5 each, 11 in
             // total; a single 10 m line and its copy give 10 each, 20 in total.

@@ -113,7 +113,7 @@ internal static class SignDrawer
             // Цветные места — сплошной штриховкой.
             var hat = new Hatch();
             hat.SetDatabaseDefaults(db); hat.LayerId = z0;
-            hat.Color = Dp(col);
+            hat.Color = DisplayColor(col);
             rec.AppendEntity(hat); tr.AddNewlyCreatedDBObject(hat, true);
             hat.SetHatchPattern(HatchPatternType.PreDefined, "SOLID");
             hat.HatchStyle = HatchStyle.Normal;
@@ -148,7 +148,7 @@ internal static class SignDrawer
         {
             var dt = new DBText { Position = new Point3d(t.X * Mm, t.Y * Mm, 0), TextString = t.Default,
                 Height = t.Height * Mm, Rotation = t.Rotation, WidthFactor = t.WidthFactor,
-                LayerId = z0, Color = Dp(t.Color), TextStyleId = style };
+                LayerId = z0, Color = DisplayColor(t.Color), TextStyleId = style };
             // Justify 0 and BaseLeft both keep the default placement. Any other justification
             // anchors on AlignmentPoint, which is set to the catalogue point.
             if ((AttachmentPoint)t.Justify != AttachmentPoint.BaseLeft && t.Justify != 0) { dt.Justify = (AttachmentPoint)t.Justify; dt.AlignmentPoint = dt.Position; }
@@ -161,7 +161,7 @@ internal static class SignDrawer
             var ad = new AttributeDefinition(new Point3d(t.X * Mm, t.Y * Mm, 0), t.Default, t.Tag, "Значение на знаке", style)
             {
                 Height = t.Height * Mm, Rotation = t.Rotation, WidthFactor = t.WidthFactor,
-                LayerId = z0, Color = Dp(t.Color), LockPositionInBlock = true,
+                LayerId = z0, Color = DisplayColor(t.Color), LockPositionInBlock = true,
             };
             if ((AttachmentPoint)t.Justify != AttachmentPoint.BaseLeft && t.Justify != 0)
             {
@@ -171,7 +171,7 @@ internal static class SignDrawer
         }
 
         // Служебные атрибуты: номер — видимая подпись справа от знака, остальные скрыты под ним.
-        double ah = 0.05; int junction = 0;
+        double ah = 0.05; int hidden = 0;
         var charFields = new List<(string Tag, string Prompt)>
         {
             (TagNumber, "Номер знака"), (TagSize, "Типоразмер"), (TagMount, "Способ крепления"),
@@ -186,17 +186,17 @@ internal static class SignDrawer
             // puts the number at 0.35 + 0.1 = 0.45.
             var ad = new AttributeDefinition(first
                     ? new Point3d(pic.Width / 2000.0 + 0.1, pic.Height / 2000.0, 0)
-                    : new Point3d(0, -0.08 - junction++ * 0.07, 0),
+                    : new Point3d(0, -0.08 - hidden++ * 0.07, 0),
                 "", tag, prompt, first ? Labels.Style(db, tr) : db.Textstyle)
             { Height = first ? 0.25 : ah, Invisible = !first, LayerId = z0, LockPositionInBlock = !first };
             if (first) { ad.Justify = AttachmentPoint.MiddleLeft; ad.AlignmentPoint = ad.Position; }
             rec.AppendEntity(ad); tr.AddNewlyCreatedDBObject(ad, true);
         }
-        // Dp is a local function and captures gray from above.
+        // DisplayColor is a local function and captures gray from above.
         return brId;
 
         // Существующий знак — оттенками серого, остальные — обычной палитрой.
-        Color Dp(SignColor c) => gray ? Gray(c) : AcadColor(c);
+        Color DisplayColor(SignColor c) => gray ? Gray(c) : AcadColor(c);
     }
 
     /// <summary>Вставляет знак: блок, слой по группе, атрибуты с подстановкой значений.</summary>
