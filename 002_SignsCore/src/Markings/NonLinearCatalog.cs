@@ -244,7 +244,7 @@ namespace Signs.Core.Markings
                 // The same miter limit of 50 keeps the inset apex of the 1,60 × 3,20 triangle
                 // sharp.
                 inner = Clipper2Lib.Clipper.InflatePaths(rim, -0.15, Clipper2Lib.JoinType.Miter, Clipper2Lib.EndType.Polygon, 50, Prec);
-                src = SignCatalog.Triangle(sz.W, sz.R, false).Item3.Bounds();
+                src = SignCatalog.Triangle(sz.W, sz.R, false).Field.Bounds();
             }
             else
             {
@@ -252,7 +252,7 @@ namespace Signs.Core.Markings
                 inner = new Clipper2Lib.PathsD { Ellipse(0, 1.8, 0.75, 1.65) };
                 // For example, W = 700 gives n = 350 − 10 − 58,33 ≈ 281,67, a square of that
                 // half-side centred at (0; W/2).
-                double n = (double)sz.W / 2 - 10 - sz.W / 12.0;
+                double n = sz.W / 2 - 10 - sz.W / 12.0;
                 src = s.Shape == SignShape.CircleRing
                     ? (-n, sz.W / 2.0 - n, n, sz.W / 2.0 + n)
                     : pic.Outer.Bounds();
@@ -272,7 +272,7 @@ namespace Signs.Core.Markings
                     // Curves are flattened in 5° steps before mapping. Each layer is first unioned
                     // EvenOdd so its own nested contours become holes, then merged NonZero. All
                     // non-transparent colours end up in one white region.
-                    var pa = new Clipper2Lib.PathsD(ls.Select(c => new Clipper2Lib.PathD(c.Flatten(Math.PI / 36).Select(q => { var (u, v) = M(q.Item1, q.Item2); return new Clipper2Lib.PointD(u, v); }))));
+                    var pa = new Clipper2Lib.PathsD(ls.Select(c => new Clipper2Lib.PathD(c.Flatten(Math.PI / 36).Select(q => { var (u, v) = M(q.x, q.y); return new Clipper2Lib.PointD(u, v); }))));
                     art = Clipper2Lib.Clipper.Union(art, Clipper2Lib.Clipper.Union(pa, new Clipper2Lib.PathsD(), Clipper2Lib.FillRule.EvenOdd, Prec), Clipper2Lib.FillRule.NonZero, Prec);
                 }
             // The artwork is clipped to the inner field so it never covers the 0,15 m rim.

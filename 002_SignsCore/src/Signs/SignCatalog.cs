@@ -396,7 +396,7 @@ namespace Signs.Core.Signs
         {
             // The size factory runs on every call, so each result gets a newly built array.
             // Unknown numbers give null.
-            return Defs.TryGetValue(number, out var d) ? (d.Item1, d.Item2(), d.Item3) : ((SignShape Shape, SignSize[] Sizes, string Name)?)null;
+            return Defs.TryGetValue(number, out var d) ? (d.Shape, d.Sizes(), d.Name) : null;
         }
 
         /// <summary>Контрольный размер: тот, что II, либо первый.</summary>
@@ -667,9 +667,8 @@ namespace Signs.Core.Signs
                         break;
                     case "L":
                         if (cur == null || reg == null) continue;
-                        var pts0 = Pts(p, inv);
                         // L loops are straight-edged: every vertex gets bulge 0.
-                        reg.Loops.Add(new Contour(pts0.Select(q => new Vertex(q.X, q.Y, 0))));
+                        reg.Loops.Add(new Contour(Pts(p, inv).Select(q => new Vertex(q.X, q.Y, 0))));
                         break;
                     case "V":
                         if (cur == null || reg == null) continue;

@@ -296,9 +296,9 @@ internal static class MarkingDrawer
 
     private static Color AcadColor(MarkingColor c) => Color.FromColorIndex(ColorMethod.ByAci, c switch
     {
-        MarkingColor.Blue => (short)5,       // синий
-        MarkingColor.Yellow => (short)2,     // жёлтый
-        _ => (short)7,                       // белый
+        MarkingColor.Blue => 5,       // синий
+        MarkingColor.Yellow => 2,     // жёлтый
+        _ => 7,                       // белый
     });
 
     private static void EnsureRegApp(Database db, Transaction tr)

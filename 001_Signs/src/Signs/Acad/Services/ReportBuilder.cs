@@ -125,7 +125,7 @@ internal static class ReportBuilder
             double total = g.Sum(x => x.pl.Length) / n;
             foreach (var (pl, x) in g)
                 data.Marks.Add(new MarkRecord
-                {Number = num, Characteristic = ch, Unit = "п.м", Quantity = total / g.Count, Area = MarkingSync.LinearMeasure(pl, x).Item2, ColorGroup = ColorGroup((string)x[2].Value),
+                {Number = num, Characteristic = ch, Unit = "п.м", Quantity = total / g.Count, Area = MarkingSync.LinearMeasure(pl, x).Measured, ColorGroup = ColorGroup((string)x[2].Value),
                  Group = Convert.ToDouble(x[4].Value) > 0 ? MarkGroup.Dashed : MarkGroup.Solid});
         }
         return data;

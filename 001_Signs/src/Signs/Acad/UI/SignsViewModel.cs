@@ -649,17 +649,17 @@ namespace Signs.Acad.UI
             {
                 int rank = Rank(sg.Number, sg.Name, q, words);
                 // The preview is passed as a delegate, so it is only built if asked for.
-                if (rank >= 0) { var s = sg; list.Add(new SearchItem { Kind = "Знак", Number = sg.Number, Name = sg.Name, _preview = () => s.Preview, Target = sg.Def, Rank = rank }); }
+                if (rank >= 0) { list.Add(new SearchItem { Kind = "Знак", Number = sg.Number, Name = sg.Name, _preview = () => sg.Preview, Target = sg.Def, Rank = rank }); }
             }
             foreach (var m in Markings)
             {
                 int rank = Rank(m.Number, m.Name + " " + m.Description, q, words);
-                if (rank >= 0) { var mm = m; list.Add(new SearchItem { Kind = "Линейная разметка", Number = m.Number, Name = m.Name, _preview = () => mm.Preview, Target = m, Rank = rank }); }
+                if (rank >= 0) { list.Add(new SearchItem { Kind = "Линейная разметка", Number = m.Number, Name = m.Name, _preview = () => m.Preview, Target = m, Rank = rank }); }
             }
             foreach (var n in NonLinear)
             {
                 int rank = Rank(n.Number, n.Name + " " + n.Marking.Description, q, words);
-                if (rank >= 0) { var nn = n; list.Add(new SearchItem { Kind = "Нелинейная разметка", Number = n.Number, Name = n.Name, _preview = () => nn.Preview, Target = n, Rank = rank }); }
+                if (rank >= 0) { list.Add(new SearchItem { Kind = "Нелинейная разметка", Number = n.Number, Name = n.Name, _preview = () => n.Preview, Target = n, Rank = rank }); }
             }
             // Ties break by the catalogue's sort key compared ordinally, then by kind. At most 200
             // results are kept.
@@ -862,8 +862,7 @@ namespace Signs.Acad.UI
                     // area is 12·3/2 = 18.
                     var polygon = new Clipper2Lib.PathD();
                     polygon.Add(new Clipper2Lib.PointD(0, 0)); polygon.Add(new Clipper2Lib.PointD(12, 1.5)); polygon.Add(new Clipper2Lib.PointD(12, -1.5));
-                    var b = polygon;
-                    return NonLinearCatalog.Contour(o, b, 0);
+                    return NonLinearCatalog.Contour(o, polygon, 0);
                 default: return NonLinearCatalog.Symbol(o);
             }
         }
@@ -956,7 +955,7 @@ namespace Signs.Acad.UI
                         // Enter gives the 90° default, in radians π/2, before the UCS rotation is
                         // added.
                         double ang = ((dir.Status == PromptStatus.OK ? dir.Value : System.Math.PI / 2) + UcsAngle(ucs));
-                        area += NonLinearDrawer.InsertSymbol(doc, o, pa, ang).Item2;
+                        area += NonLinearDrawer.InsertSymbol(doc, o, pa, ang).area;
                         n++;
                     }
                     else
@@ -980,8 +979,7 @@ namespace Signs.Acad.UI
         private static double UcsAngle(Matrix3d ucs)
         {
             // For a UCS turned 90° about Z this is π/2.
-            var x = Vector3d.XAxis;
-            return x.GetAngleTo(Vector3d.XAxis.TransformBy(ucs), Vector3d.ZAxis);
+            return Vector3d.XAxis.GetAngleTo(Vector3d.XAxis.TransformBy(ucs), Vector3d.ZAxis);
         }
 
 
