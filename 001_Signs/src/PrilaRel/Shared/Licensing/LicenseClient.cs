@@ -7,7 +7,7 @@ using System.Text.Json.Serialization;
 namespace PrilaRel.Shared.Licensing;
 
 /// <summary>Клиент лицензионного сервера: JSON по HTTP; адрес сервера — переменная среды PRILAREL_LICENSE_URL.</summary>
-internal sealed class LicenseClient : ILicensmelviRen
+internal sealed class LicenseClient : ILicenseClient
 {
     private const string UrlVariable = "PRILAREL_LICENSE_URL";
 

@@ -14,7 +14,7 @@ internal sealed class ProductLicense
     private sealed record Grant(string Product, string Machine, LicenseKind Kind, DateTime? Expires);
 
     private readonly string _product, _version, _where, _machine, _file;
-    private readonly ILicensmelviRen _client = new LicenseClient();
+    private readonly ILicenseClient _client = new LicenseClient();
     private Grant? _grant;
     private bool _invalid;
 

@@ -9,7 +9,7 @@ internal enum LicenseState { NotActivated, Trial, TrialExpired, Licensed, Invali
 /// <summary>Вид лицензии: полная или пробная.</summary>
 internal enum LicenseKind { Full, Trial }
 
-internal interface ILicensmelviRen
+internal interface ILicenseClient
 {
     Task<LicenseResponse> PostAsync(string path, object request);
 }
